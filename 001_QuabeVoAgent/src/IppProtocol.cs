@@ -10,8 +10,20 @@ internal sealed record IppRequest(
     IReadOnlyDictionary<string, List<object>> Attributes,
     byte[] Document);
 
+internal enum IppOperation : ushort
+{
+    PrintJob = IppProtocol.PrintJob,
+    ValidateJob = IppProtocol.ValidateJob,
+    GetPrinterAttributes = IppProtocol.GetPrinterAttributes
+}
+
 internal static class IppProtocol
 {
+    public const string DocumentFormatAttribute = "document-format";
+    public const string PdfDocumentFormat = "application/pdf";
+    public const string AppleRasterDocumentFormat = "image/urf";
+    public const string ResponseContentType = "application/ipp";
+
     public const ushort PrintJob = 0x0002;
     public const ushort ValidateJob = 0x0004;
     public const ushort GetPrinterAttributes = 0x000b;

@@ -104,7 +104,7 @@ internal static class MachineAgentStore
     /// Writing a temp file then renaming over the target means readers see either the old or the
     /// new whole file, never a partial one.
     /// </summary>
-    private static void AtomicWrite(string path, string content)
+    internal static void AtomicWrite(string path, string content)
     {
         var temp = path + ".tmp";
         File.WriteAllText(temp, content);
