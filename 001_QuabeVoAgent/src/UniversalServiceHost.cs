@@ -118,7 +118,7 @@ internal sealed class UniversalPrintWorker : BackgroundService
         foreach (var metadataPath in Directory.EnumerateFiles(MachineAgentStore.OutboxPath, "*.json").OrderBy(File.GetCreationTimeUtc))
         {
             var job = JsonSerializer.Deserialize<OutboundPrintJob>(
-                await File.ReadAllTextAsync(metadataPath, cancellationToken));
+                await File.ReadAllTextAsync(metadataPath, cancellationToken), new JsonSerializerOptions(JsonSerializerDefaults.Web));
             if (job is null || string.IsNullOrWhiteSpace(job.JobId))
                 throw new InvalidOperationException("Trabajo virtual invalido: " + Path.GetFileName(metadataPath));
             var pdfPath = Path.Combine(MachineAgentStore.OutboxPath, job.JobId + ".pdf");

@@ -31,7 +31,7 @@ public sealed class VirtualPrinterBackgroundTask : IBackgroundTask
         {
             var pdf = ConvertToPdf(args);
             var jobId = Guid.NewGuid().ToString("N");
-            var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Oblevo", "QuabeVoAgent", "outbox");
+            var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Oblevo", "NormeRen", "outbox");
             Directory.CreateDirectory(root);
             var pdfPath = Path.Combine(root, jobId + ".pdf");
             var pdfTemp = pdfPath + ".tmp";
@@ -48,7 +48,7 @@ public sealed class VirtualPrinterBackgroundTask : IBackgroundTask
                 jobId,
                 title = "Documento de Windows",
                 copies = 1,
-                printerName = (string?)null,
+                printerId = (string?)null,
                 routeId
             });
             // The JSON is written after the PDF is in place, so a .json file in the outbox means

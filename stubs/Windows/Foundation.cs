@@ -10,3 +10,5 @@ public sealed class AsyncOperation<TResult>(Task<TResult> task)
 {
     public Task<TResult> AsTask() => task;
 }
+
+public delegate void TypedEventHandler<TSender, TResult>(TSender sender, TResult args);

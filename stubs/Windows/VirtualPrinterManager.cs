@@ -70,3 +70,8 @@ public enum VirtualPrinterInstallationStatus
     InstallationSucceeded,
     PrinterAlreadyInstalled
 }
+
+public sealed class IppPrintDevice(Uri printerUri)
+{
+    public Uri PrinterUri { get; } = printerUri;
+}
