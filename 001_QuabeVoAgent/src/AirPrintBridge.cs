@@ -101,17 +101,16 @@ internal sealed class AirPrintBridge : IDisposable
 
             var encodedRouteId = context.Request.Url?.AbsolutePath.Split('/', StringSplitOptions.RemoveEmptyEntries).LastOrDefault() ?? "";
             var routeId = Uri.UnescapeDataString(encodedRouteId);
+            var body = await ReadBodyAsync(context.Request.InputStream,
+                context.Request.ContentLength64, cancellationToken);
+            var request = IppProtocol.Parse(body);
             if (!_routes.TryGetValue(routeId, out var target))
             {
-                await WriteIppAsync(context, IppProtocol.CreateSimpleResponse(new IppRequest(
-                    2, 0, 0, 1, new Dictionary<string, List<object?>>(), []), 0x0406),
+                await WriteIppAsync(context, IppProtocol.CreateSimpleResponse(request, 0x0406),
                     cancellationToken);
                 return;
             }
 
-            var body = await ReadBodyAsync(context.Request.InputStream,
-                context.Request.ContentLength64, cancellationToken);
-            var request = IppProtocol.Parse(body);
             var host = context.Request.Url?.Host ?? Dns.GetHostName();
             var printerUri = $"ipp://{host}:{Port}/ipp/{Uri.EscapeDataString(routeId)}";
 
