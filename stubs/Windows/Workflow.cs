@@ -28,20 +28,20 @@ public sealed class PrintWorkflowVirtualPrinterTriggerDetails(PrintWorkflowVirtu
 
 public sealed class PrintWorkflowVirtualPrinterSession(IppPrintDevice printer)
 {
-    public IppPrintDevice Printer { get; } = printer;
+    private bool _started;
 
-    public bool Started { get; private set; }
+    public IppPrintDevice Printer { get; } = printer;
 
     public event TypedEventHandler<PrintWorkflowVirtualPrinterSession, PrintWorkflowVirtualPrinterDataAvailableEventArgs>? VirtualPrinterDataAvailable;
 
-    public void Start() => Started = true;
+    public void Start() => _started = true;
 
     /// <summary>
     /// Not a Windows member: the print system hands the started session its document.
     /// </summary>
     public void Deliver(PrintWorkflowVirtualPrinterDataAvailableEventArgs args)
     {
-        if (!Started) throw new InvalidOperationException("La sesion de la impresora virtual no se ha iniciado.");
+        if (!_started) throw new InvalidOperationException("La sesion de la impresora virtual no se ha iniciado.");
         VirtualPrinterDataAvailable?.Invoke(this, args);
     }
 }
