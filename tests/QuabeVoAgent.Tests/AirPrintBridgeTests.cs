@@ -30,11 +30,10 @@ public class AirPrintBridgeTests
         bridge.Start(stop.Token);
         bridge.UpdateRoutes(config, Machine.Secret,
         [
-            new PrintRoute("caja", "Caja", "agente-1:PDF", "PDF", "vm", "Centro", true, true),
-            new PrintRoute("bodega", "Bodega", "agente-1:PDF", "PDF", "vm", "Centro", false, true),
+            Machine.Route("Caja"),
+            Machine.Route("Bodega", false) with { RouteId = "bodega" },
         ]);
-        var raster = AppleRasterConverterTests.Raster(1, AppleRasterConverterTests.Page(8, 0, 1, 1), [0x00, 0x80]);
-        var pdf = AppleRasterConverter.ToPdf(raster);
+        var (raster, pdf) = (Machine.Raster, Machine.Pdf);
 
         var printer = await SendAsync("caja", IppProtocol.GetPrinterAttributes, []);
         var validated = await SendAsync("caja", IppProtocol.ValidateJob, [Text(0x49, "document-format", "application/pdf")]);

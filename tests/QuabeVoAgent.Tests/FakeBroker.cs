@@ -74,6 +74,14 @@ internal static class Machine
     public const string Secret = "secreto";
 
     /// <summary>
+    /// A one-page white Apple Raster document, and the PDF the agent makes of it.
+    /// </summary>
+    public static readonly byte[] Raster = AppleRasterConverterTests.Raster(1, AppleRasterConverterTests.Page(8, 0, 1, 1), [0x00, 0x80]);
+    public static readonly byte[] Pdf = AppleRasterConverter.ToPdf(Raster);
+
+    public static PrintRoute Route(string name, bool enabled = true) => new("caja", name, "agente-1:PDF", "PDF", "vm", "Centro", enabled, true);
+
+    /// <summary>
     /// Empties the machine's data folder and, given a broker, stores a pairing with it.
     /// </summary>
     public static AgentConfig Reset(string? brokerUrl = null)

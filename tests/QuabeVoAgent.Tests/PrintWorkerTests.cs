@@ -7,13 +7,12 @@ namespace QuabeVo.Agent.Tests;
 public class PrintWorkerTests
 {
     private const string Route = """[{"routeId":"caja","name":"Caja","printerId":"agente-1:PDF","printerName":"PDF","agentName":"vm","branchName":"Centro","enabled":true,"isOnline":true}]""";
-    private static readonly byte[] Pdf = AppleRasterConverter.ToPdf(AppleRasterConverterTests.Raster(1, AppleRasterConverterTests.Page(8, 0, 1, 1), [0x00, 0x80]));
 
     private static string Claim(string jobId, byte[] pdf) =>
         $$"""{"jobId":"{{jobId}}","printerId":"agente-1:PDF","windowsName":"PDF","title":"Prueba","fileName":"{{jobId}}.pdf","pdfSha256":"{{BitConverter.ToString(SHA256.Create().ComputeHash(pdf)).Replace("-", "")}}","copies":2,"paperWidthMm":null,"attempt":1}""";
 
     /// <summary>
-    /// A broker that hands out the given claims once each, serves Pdf, and answers complete with
+    /// A broker that hands out the given claims once each, serves Machine.Pdf, and answers complete with
     /// the given statuses in turn (204 once they run out).
     /// </summary>
     private static FakeBroker Broker(Queue<string> claims, params int[] completeStatuses)
@@ -23,7 +22,7 @@ public class PrintWorkerTests
         {
             "GET /api/agent/routes" => (200, Route),
             "POST /api/agent/jobs/claim" => claims.Count > 0 ? (200, claims.Dequeue()) : (204, null),
-            var route when route.EndsWith("/pdf") => (200, Pdf),
+            var route when route.EndsWith("/pdf") => (200, Machine.Pdf),
             var route when route.EndsWith("/complete") => (completes.Count > 0 ? completes.Dequeue() : 204, null),
             _ => (204, null),
         });
@@ -51,7 +50,7 @@ public class PrintWorkerTests
     [Fact]
     public async Task ClaimedJobIsDownloadedPrintedAndConfirmed()
     {
-        using var broker = Broker(new Queue<string>([Claim("j-ok", Pdf)]));
+        using var broker = Broker(new Queue<string>([Claim("j-ok", Machine.Pdf)]));
         Machine.Reset(broker.Url);
         var printed = Machine.PrintedJobs();
 
@@ -80,7 +79,7 @@ public class PrintWorkerTests
     [Fact]
     public async Task JobPrintedButNotConfirmedIsConfirmedOnALaterRoundWithoutASecondPrint()
     {
-        using var broker = Broker(new Queue<string>([Claim("j-lost", Pdf)]), 500);
+        using var broker = Broker(new Queue<string>([Claim("j-lost", Machine.Pdf)]), 500);
         Machine.Reset(broker.Url);
         var printed = Machine.PrintedJobs();
 

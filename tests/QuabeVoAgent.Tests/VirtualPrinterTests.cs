@@ -12,8 +12,6 @@ public class VirtualPrinterTests
     private static string FindRoot(string folder) =>
         File.Exists(Path.Combine(folder, "QuabeVo.slnx")) ? folder : FindRoot(Path.GetDirectoryName(folder.TrimEnd('/'))!);
 
-    private static PrintRoute Route(string name, bool enabled = true) => new("caja", name, "agente-1:PDF", "PDF", "vm", "Centro", enabled, true);
-
     private static void RemoveVirtualPrinters()
     {
         foreach (var name in VirtualPrinterManager.FindAllVirtualPrinters())
@@ -43,17 +41,17 @@ public class VirtualPrinterTests
         RemoveVirtualPrinters();
         var synchronizer = new VirtualPrinterSynchronizer();
 
-        await synchronizer.SyncAsync([Route("Caja"), Route("Bodega", false) with { RouteId = "bodega" }], CancellationToken.None);
+        await synchronizer.SyncAsync([Machine.Route("Caja"), Machine.Route("Bodega", false) with { RouteId = "bodega" }], CancellationToken.None);
         Assert.Equal(["Caja"], VirtualPrinterManager.FindAllVirtualPrinters());
         Assert.Contains("CAJA", VirtualPrinterSynchronizer.GetManagedPrinterNames());
         var installed = VirtualPrinterManager.Find("Caja")!;
         Assert.Equal(("quabevo://route/caja", "QuabeVo.VirtualPrinter.Tasks.VirtualPrinterBackgroundTask"), (installed.PrinterUri!.ToString(), installed.EntryPoint));
         Assert.Equal(["application/pdf", "application/oxps"], installed.SupportedInputFormats.Select(format => format.ContentType));
 
-        await synchronizer.SyncAsync([Route("Caja Norte")], CancellationToken.None);
+        await synchronizer.SyncAsync([Machine.Route("Caja Norte")], CancellationToken.None);
         Assert.Equal(["Caja Norte"], VirtualPrinterManager.FindAllVirtualPrinters());
 
-        await synchronizer.SyncAsync([Route("Caja Norte", false)], CancellationToken.None);
+        await synchronizer.SyncAsync([Machine.Route("Caja Norte", false)], CancellationToken.None);
         Assert.Empty(VirtualPrinterManager.FindAllVirtualPrinters());
         Assert.Empty(VirtualPrinterSynchronizer.GetManagedPrinterNames());
     }
@@ -64,10 +62,10 @@ public class VirtualPrinterTests
         using var broker = new FakeBroker(call => call.Route == "GET /api/agent/routes" ? (200, "[]") : (202, null));
         Machine.Reset(broker.Url);
         RemoveVirtualPrinters();
-        await new VirtualPrinterSynchronizer().SyncAsync([Route("Caja")], CancellationToken.None);
+        await new VirtualPrinterSynchronizer().SyncAsync([Machine.Route("Caja")], CancellationToken.None);
         var pdf = Path.Combine(Path.GetTempPath(), "documento.pdf");
         var text = Path.Combine(Path.GetTempPath(), "documento.txt");
-        File.WriteAllBytes(pdf, AppleRasterConverter.ToPdf(AppleRasterConverterTests.Raster(1, AppleRasterConverterTests.Page(8, 0, 1, 1), [0x00, 0x80])));
+        File.WriteAllBytes(pdf, Machine.Pdf);
         File.WriteAllText(text, "texto");
 
         Assert.Equal((0, "Caja: Succeeded"), PrintToVirtualPrinter("Caja", pdf));
