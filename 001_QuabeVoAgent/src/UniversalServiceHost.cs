@@ -113,19 +113,31 @@ internal sealed class UniversalPrintWorker : BackgroundService
     {
         Directory.CreateDirectory(MachineAgentStore.OutboxPath);
         // Jobs go out oldest first by file creation time. A metadata file whose PDF is not there
-        // yet is skipped and tried again next round, while unreadable metadata or a file without
-        // the PDF header stops the batch.
+        // yet is skipped and tried again next round, while invalid metadata (a job id that is not
+        // a plain file name of the outbox) or a file without the PDF header is set aside as
+        // .invalid, so the other jobs and the poll go on.
         foreach (var metadataPath in Directory.EnumerateFiles(MachineAgentStore.OutboxPath, "*.json").OrderBy(File.GetCreationTimeUtc))
         {
-            var job = JsonSerializer.Deserialize<OutboundPrintJob>(
-                await File.ReadAllTextAsync(metadataPath, cancellationToken), new JsonSerializerOptions(JsonSerializerDefaults.Web));
-            if (job is null || string.IsNullOrWhiteSpace(job.JobId))
-                throw new InvalidOperationException("Trabajo virtual invalido: " + Path.GetFileName(metadataPath));
+            OutboundPrintJob? job;
+            try
+            {
+                job = JsonSerializer.Deserialize<OutboundPrintJob>(
+                    await File.ReadAllTextAsync(metadataPath, cancellationToken), new JsonSerializerOptions(JsonSerializerDefaults.Web));
+            }
+            catch (JsonException) { job = null; }
+            if (job is null || string.IsNullOrWhiteSpace(job.JobId) || job.JobId.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
+            {
+                SetAside(metadataPath, "Trabajo virtual invalido: " + Path.GetFileName(metadataPath));
+                continue;
+            }
             var pdfPath = Path.Combine(MachineAgentStore.OutboxPath, job.JobId + ".pdf");
             if (!File.Exists(pdfPath)) continue;
             var pdf = await File.ReadAllBytesAsync(pdfPath, cancellationToken);
             if (pdf.Length < 5 || !pdf.AsSpan(0, 5).SequenceEqual("%PDF-"u8))
-                throw new InvalidOperationException("El trabajo " + job.JobId + " no contiene un PDF valido.");
+            {
+                SetAside(metadataPath, "El trabajo " + job.JobId + " no contiene un PDF valido.");
+                continue;
+            }
             _logger.LogInformation("Cola virtual recibida: '{Title}', ruta {Route}, {Bytes} bytes.", job.Title, job.RouteId, pdf.Length);
             await _api.SubmitAsync(config, secret, job, pdf, cancellationToken);
             _logger.LogInformation("Cola virtual enviada al broker: trabajo {JobId}.", job.JobId);
@@ -135,6 +147,12 @@ internal sealed class UniversalPrintWorker : BackgroundService
             File.Delete(pdfPath);
             SetStatus(true, "Enviado: " + job.Title, config, GetInstalledPrinters());
         }
+    }
+
+    private void SetAside(string metadataPath, string error)
+    {
+        _logger.LogError("{Error} (se aparto como .invalid)", error);
+        File.Move(metadataPath, metadataPath + ".invalid", true);
     }
 
     private async Task PollAsync(AgentConfig config, string secret, CancellationToken cancellationToken)

@@ -57,7 +57,7 @@ public class VirtualPrinterTests
     }
 
     [Fact]
-    public async Task PdfAndOxpsPrintedToAVirtualPrinterReachTheBrokerAndOtherTypesFail()
+    public async Task PdfAndOxpsPrintedToAVirtualPrinterReachTheBrokerPastInvalidMetadataAndOtherTypesFail()
     {
         using var broker = new FakeBroker(call => call.Route == "GET /api/agent/routes" ? (200, "[]") : (202, null));
         Machine.Reset(broker.Url);
@@ -67,11 +67,13 @@ public class VirtualPrinterTests
         var text = Path.Combine(Path.GetTempPath(), "documento.txt");
         File.WriteAllBytes(pdf, Machine.Pdf);
         File.WriteAllText(text, "texto");
+        Directory.CreateDirectory(MachineAgentStore.OutboxPath);
+        File.WriteAllText(Path.Combine(MachineAgentStore.OutboxPath, "mala.json"), """{"jobId":"","title":"Sin id"}""");
 
         Assert.Equal((0, "Caja: Succeeded"), PrintToVirtualPrinter("Caja", pdf));
         Assert.Equal((0, "Caja: Succeeded"), PrintToVirtualPrinter("Caja", Path.Combine(Root, "tests", "QuabeVoAgent.Tests", "data", "sample.oxps")));
         Assert.Equal((1, "Caja: Failed"), PrintToVirtualPrinter("Caja", text));
-        Assert.Equal(4, Directory.GetFiles(MachineAgentStore.OutboxPath).Length);
+        Assert.Equal(5, Directory.GetFiles(MachineAgentStore.OutboxPath).Length);
 
         await Machine.RunWorkerUntil(() => broker.Routes().Count(route => route == "POST /api/agent/jobs") == 2);
 
@@ -79,6 +81,6 @@ public class VirtualPrinterTests
         Assert.Equal(2, submitted.Count);
         Assert.All(submitted, body => Assert.Contains("\"routeId\":\"caja\"", body));
         Assert.All(submitted, body => Assert.Contains("%PDF-", body));
-        Assert.Empty(Directory.GetFiles(MachineAgentStore.OutboxPath));
+        Assert.Equal(["mala.json.invalid"], Directory.GetFiles(MachineAgentStore.OutboxPath).Select(Path.GetFileName));
     }
 }
