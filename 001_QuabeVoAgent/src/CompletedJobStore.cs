@@ -46,9 +46,11 @@ internal static class CompletedJobStore {
 
     private static List<string> Read() {
         if (!File.Exists(FilePath)) return [];
+        // Only a file gone since the check reads as empty; an unreadable or damaged file throws,
+        // so Add and Remove never overwrite the pending ids with an empty list.
         try {
             return JsonSerializer.Deserialize<List<string>>(File.ReadAllText(FilePath)) ?? [];
-        } catch {
+        } catch (FileNotFoundException) {
             return [];
         }
     }

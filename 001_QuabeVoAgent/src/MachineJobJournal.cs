@@ -42,7 +42,9 @@ internal sealed class MachineJobJournal
     private static List<string> Read()
     {
         if (!File.Exists(MachineAgentStore.JournalPath)) return [];
+        // Only a file gone since the check reads as empty; an unreadable or damaged file throws,
+        // so Add and Remove never overwrite the pending ids with an empty list.
         try { return JsonSerializer.Deserialize<List<string>>(File.ReadAllText(MachineAgentStore.JournalPath)) ?? []; }
-        catch { return []; }
+        catch (FileNotFoundException) { return []; }
     }
 }

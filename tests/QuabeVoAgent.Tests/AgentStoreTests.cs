@@ -69,7 +69,7 @@ public class AgentStoreTests
     }
 
     [Fact]
-    public void JournalKeepsEachJobOnceIgnoringCaseAndSurvivesADamagedFile()
+    public void JournalKeepsEachJobOnceIgnoringCaseAndNeverOverwritesADamagedFile()
     {
         Machine.Reset();
         var journal = new MachineJobJournal();
@@ -82,10 +82,9 @@ public class AgentStoreTests
         journal.Remove("JOB-A");
         Assert.Equal(["Job-B"], journal.GetAll());
 
-        File.WriteAllText(MachineAgentStore.JournalPath, "{no es json");
-        Assert.Empty(journal.GetAll());
-        journal.Add("Job-C");
-        Assert.Equal(["Job-C"], journal.GetAll());
+        File.WriteAllText(MachineAgentStore.JournalPath, "[\"Job-B\",");
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => journal.Add("Job-C"));
+        Assert.Equal("[\"Job-B\",", File.ReadAllText(MachineAgentStore.JournalPath));
     }
 
     [Fact]
