@@ -48,7 +48,13 @@ internal sealed class AirPrintBridge : IDisposable
             .OrderBy(route => route.RouteId, StringComparer.Ordinal)
             .ToList();
         var signature = string.Join('|', usable.Select(route => $"{route.RouteId}:{route.Name}:{route.PrinterName}"));
-        if (signature == _routeSignature) return;
+        if (signature == _routeSignature)
+        {
+            // The same routes stay advertised, but their targets take the current config and
+            // secret, so submissions follow a new pairing or a rotated secret.
+            foreach (var route in usable) _routes[route.RouteId] = new RouteTarget(route, config, secret);
+            return;
+        }
 
         _routes.Clear();
         foreach (var route in usable) _routes[route.RouteId] = new RouteTarget(route, config, secret);

@@ -1,5 +1,6 @@
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Text;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 using static QuabeVo.Agent.Tests.IppProtocolTests;
@@ -59,6 +60,11 @@ public class AirPrintBridgeTests
         Assert.Equal(IppProtocol.ClientErrorDocumentFormatNotSupported, (await SendAsync("caja", IppProtocol.PrintJob, [Text(0x49, "document-format", "text/plain")], [1])).OperationId);
         Assert.Equal(IppProtocol.ServerErrorOperationNotSupported, (await SendAsync("caja", 0x000a, [])).OperationId);
         Assert.Equal(2, broker.Calls.Count);
+
+        // A new pairing with the same routes: submissions carry the new agent's credentials.
+        bridge.UpdateRoutes(config with { AgentId = "agente-2" }, "nuevo", [Machine.Route("Caja")]);
+        await SendAsync("caja", IppProtocol.PrintJob, [], pdf);
+        Assert.Equal("Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("agente-2:nuevo")), broker.Calls[2].Authorization);
         stop.Cancel();
     }
 }
