@@ -57,10 +57,14 @@ public sealed class VirtualPrinterBackgroundTask : IBackgroundTask
             File.Move(metaTemp, metaPath, true);
             status = PrintWorkflowSubmittedStatus.Succeeded;
         }
+        catch (Exception)
+        {
+            // A conversion or write error stays in this handler: status is left as Failed, and the
+            // job is completed with it below.
+        }
         finally
         {
-            // The job is always completed and the deferral released, even when conversion or
-            // writing throws; a throw leaves status as Failed.
+            // The job is always completed and the deferral released.
             args.CompleteJob(status);
             _deferral?.Complete();
         }
