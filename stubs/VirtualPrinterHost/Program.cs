@@ -32,14 +32,7 @@ var instance = new BackgroundTaskInstance(new PrintWorkflowVirtualPrinterTrigger
 task.Run(instance);
 
 var document = new PrintWorkflowVirtualPrinterDataAvailableEventArgs(new PrintWorkflowPdlSourceContent(contentType, Path.GetFullPath(args[1])));
-try
-{
-    session.Deliver(document);
-}
-catch (Exception ex)
-{
-    Console.Error.WriteLine(ex.Message);
-}
+session.Deliver(document);
 await instance.Deferral.Completed.WaitAsync(TimeSpan.FromMinutes(2));
 Console.WriteLine($"{args[0]}: {document.SubmittedStatus}");
 return document.SubmittedStatus == PrintWorkflowSubmittedStatus.Succeeded ? 0 : 1;
