@@ -112,7 +112,7 @@ internal sealed class AirPrintBridge : IDisposable
             var request = IppProtocol.Parse(body);
             if (!_routes.TryGetValue(routeId, out var target))
             {
-                await WriteIppAsync(context, IppProtocol.CreateSimpleResponse(request, 0x0406),
+                await WriteIppAsync(context, IppProtocol.CreateSimpleResponse(request, IppProtocol.ClientErrorNotFound),
                     cancellationToken);
                 return;
             }
@@ -155,7 +155,7 @@ internal sealed class AirPrintBridge : IDisposable
                     _logger.LogInformation("Trabajo AirPrint '{Title}' enviado por la ruta {Route}.", title, target.Route.Name);
                     break;
                 default:
-                    response = IppProtocol.CreateSimpleResponse(request, 0x0501);
+                    response = IppProtocol.CreateSimpleResponse(request, IppProtocol.ServerErrorOperationNotSupported);
                     break;
             }
 
