@@ -200,8 +200,8 @@ internal sealed class AirPrintBridge : IDisposable
 
     private async Task WriteStatusAsync(HttpListenerContext context, CancellationToken cancellationToken)
     {
-        var current = context.Request.Url?.AbsolutePath.Split('/', StringSplitOptions.RemoveEmptyEntries).LastOrDefault() ?? "";
-        var routeId = Uri.UnescapeDataString(current);
+        var encodedRouteId = context.Request.Url?.AbsolutePath.Split('/', StringSplitOptions.RemoveEmptyEntries).LastOrDefault() ?? "";
+        var routeId = Uri.UnescapeDataString(encodedRouteId);
         var route = _routes.TryGetValue(routeId, out var target) ? target.Route : null;
         var status = route is null
             ? $"QuabeVo AirPrint activo en {Environment.MachineName}. Rutas publicadas: {_routes.Count}. Ultimo error: {Volatile.Read(ref _lastError)}."
@@ -269,15 +269,15 @@ internal sealed class AirPrintBridge : IDisposable
 
     internal static ServiceProfile CreateProfile(PrintRoute route)
     {
-        var allInterfaces = MulticastService.GetLinkLocalAddresses()
+        var addresses = MulticastService.GetLinkLocalAddresses()
             .Where(address => address.AddressFamily == AddressFamily.InterNetwork)
             .ToList();
-        if (allInterfaces.Count == 0)
-            allInterfaces = MulticastService.GetIPAddresses()
+        if (addresses.Count == 0)
+            addresses = MulticastService.GetIPAddresses()
                 .Where(address => address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(address))
                 .ToList();
 
-        var profile = new ServiceProfile(CleanInstanceName(route.Name), "_ipp._tcp", Port, allInterfaces);
+        var profile = new ServiceProfile(CleanInstanceName(route.Name), "_ipp._tcp", Port, addresses);
         SetDnsSafeHostName(profile);
         profile.Subtypes.Add("_universal");
         profile.AddProperty("qtotal", "1");
