@@ -21,6 +21,10 @@ internal static class UniversalServiceHost
 
 internal sealed class UniversalPrintWorker : BackgroundService
 {
+    /// <summary>
+    /// The virtual printer task writes the outbox metadata with camelCase names.
+    /// </summary>
+    private static readonly JsonSerializerOptions OutboxJson = new(JsonSerializerDefaults.Web);
     private readonly ILogger<UniversalPrintWorker> _logger;
     private readonly QuabeVoApiClient _api;
     private readonly PdfPrinter _printer;
@@ -122,7 +126,7 @@ internal sealed class UniversalPrintWorker : BackgroundService
             try
             {
                 job = JsonSerializer.Deserialize<OutboundPrintJob>(
-                    await File.ReadAllTextAsync(metadataPath, cancellationToken), new JsonSerializerOptions(JsonSerializerDefaults.Web));
+                    await File.ReadAllTextAsync(metadataPath, cancellationToken), OutboxJson);
             }
             catch (JsonException) { job = null; }
             if (job is null || string.IsNullOrWhiteSpace(job.JobId) || job.JobId.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
