@@ -36,8 +36,11 @@ public static class VirtualPrinterManager
     /// <summary>
     /// Not a Windows member: the print system's own lookup, used by the VirtualPrinterHost stand-in.
     /// </summary>
-    public static VirtualPrinterInstallationParameters? Find(string printerName) =>
-        File.Exists(RecordPath(printerName)) ? Read(RecordPath(printerName)) : null;
+    public static VirtualPrinterInstallationParameters? Find(string printerName)
+    {
+        var path = RecordPath(printerName);
+        return File.Exists(path) ? Read(path) : null;
+    }
 
     private static string RecordPath(string printerName) =>
         Path.Combine(DirectoryPath, Uri.EscapeDataString(printerName) + ".json");
